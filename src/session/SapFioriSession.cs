@@ -1,0 +1,27 @@
+using com.sap.nw.nwbc.fioriruntime.core;
+using com.sap.nw.nwbc.fioriruntime.windowexternal.implementation;
+using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.util.trace;
+
+namespace com.sap.nw.nwbc.fioriruntime.session
+{
+    public class SapFioriSession : Session
+    {
+        private FioriRuntimeWindowExternal _windowExternal = null;
+
+        public SapFioriSession(Node node) : base(node) {}
+
+        public IWindowExternal WindowExternal
+        {
+            get
+            {
+                if (_windowExternal == null)
+                {
+                    _windowExternal = new FioriRuntimeWindowExternal(this);
+                }
+
+                return _windowExternal;
+            }
+        }
+    }
+}
