@@ -4,6 +4,7 @@ using System.Net;
 using System.Security;
 using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.uiutil.implementation;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
@@ -121,6 +122,36 @@ namespace com.sap.nw.nwbc.fioriruntime.core
             }
         }
 
+        public FlpSapGuiTypeID SapGuiType
+        {
+            get
+            {
+                if (LandscapeService is LandscapeServiceFiori)
+                {
+                    return ((LandscapeServiceFiori)LandscapeService).SapGuiType;
+                }
+                return FlpSapGuiTypeID.UNKNOWN;
+            }
+        }
+
+        public FlpVersion FlpVersion { get; set; }
+
+        public string FlpLocale { get; set; }
+
+        public string FlpParams { get; set; }
+
+        public bool FlpReadyToUse { get; set; }
+
+        public joule.JouleBridge JouleBridge { get; private set; }
+
+        /// <summary>
+        /// Drops the URL that Connect built, so Url comes from the landscape service again.
+        /// </summary>
+        public void ResetURLs()
+        {
+            _url = null;
+        }
+
         public override void Connect(CanvasWindowId windowId)
         {
             using (new Footprint())
@@ -164,6 +195,7 @@ namespace com.sap.nw.nwbc.fioriruntime.core
                     }
                 }
                 _url = tmpUrl;
+                JouleBridge = new joule.JouleBridge(_url);
                 CookieStore = browser_com.implementation.cookies.CookieHandler.Instance.GetInternalCookieStore();
 
                 FioriRuntime.Instance.CurrentConnection = this;

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using com.sap.nw.nwbc.config;
 using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.model.api.runtime;
+using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.remoting.implementation;
 using com.sap.nw.nwbc.util.trace;
 

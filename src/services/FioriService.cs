@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.util;
-using com.sap.nw.nwbc.util.trace;
 
 namespace com.sap.nw.nwbc.fioriruntime.services
 {

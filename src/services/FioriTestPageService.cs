@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
-using com.sap.nw.nwbc.fioriruntime.core;
-using com.sap.nw.nwbc.fioriruntime.util;
 using com.sap.nw.nwbc.model.configuration;
-using com.sap.nw.nwbc.model.configuration.util;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.util;
 

@@ -1,9 +1,7 @@
 using System.Text.Json;
 using com.sap.nw.nwbc.fioriruntime.core;
 using com.sap.nw.nwbc.fioriruntime.joule;
-using com.sap.nw.nwbc.fioriruntime.util;
 using com.sap.nw.nwbc.model.configuration;
-using com.sap.nw.nwbc.model.configuration.util;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.util;
 

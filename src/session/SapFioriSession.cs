@@ -1,7 +1,5 @@
-using com.sap.nw.nwbc.fioriruntime.core;
-using com.sap.nw.nwbc.fioriruntime.windowexternal.implementation;
-using com.sap.nw.nwbc.model.api.runtime;
-using com.sap.nw.nwbc.util.trace;
+using com.sap.nw.nwbc.fioriruntime.windowexternal;
+using com.sap.nw.nwbc.model.runtime;
 
 namespace com.sap.nw.nwbc.fioriruntime.session
 {

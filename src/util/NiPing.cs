@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using com.sap.nw.nwbc.model.api.windowexternal;
-using com.sap.nw.nwbc.model.api.windowexternal.implementation;
-using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.sapgui_com.api;
 using com.sap.nw.nwbc.util;
 using com.sap.nw.nwbc.util.trace;
 using com.sap.nw.nwbc.util.trace.ambit;
-using wnd = com.sap.nw.nwbc.model.runtime.windows;
 
 namespace com.sap.nw.nwbc.fioriruntime.util
 {

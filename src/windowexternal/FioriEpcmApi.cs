@@ -675,7 +675,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         // The rest of the navigation runs later on the dispatcher of the creating thread, so this
         // method returns true before the post body, NiPing-free checks and UI navigation have
         // finished; failures after this point are not reported to the caller.
-        _dispatcher?.BeginInvoke(new Action(async () =>
+        _dispatcher?.BeginInvoke(DispatcherPriority.Normal, new Action(async () =>
         {
           // The lambda captures target, intent, sessionId, flpUrl and resolvedXAppState by
           // reference; they must not be reassigned after BeginInvoke or the queued work sees the
@@ -815,7 +815,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
             navContext.AutoOpenJoule = jouleWebclientOpen;
             RuntimeServices.UiCallbacks.NavigateInUi(navContext);
           }
-        }), null);
+        }));
         return true;
       }
     }
