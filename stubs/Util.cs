@@ -135,7 +135,11 @@ namespace com.sap.nw.nwbc.browser.util
 {
   public static class BrowserHelper
   {
-    public static void AddOrReplaceUrlParameter(ref string url, string name, string value) =>
-      com.sap.nw.nwbc.util.BaseUrlUtil.SetParameter(ref url, name, Uri.EscapeDataString(value ?? ""));
+    /// <summary>Sets the parameter to the escaped value; a null value leaves the URL as it is.</summary>
+    public static void AddOrReplaceUrlParameter(ref string url, string name, string value)
+    {
+      if (value != null)
+        com.sap.nw.nwbc.util.BaseUrlUtil.SetParameter(ref url, name, Uri.EscapeDataString(value));
+    }
   }
 }
