@@ -266,18 +266,27 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
         private string AdaptScript(string originalScript, string oldMethodName, string newMethodCall)
         {
             // Only the first occurrence of the name is replaced. The span runs from the name up to
-            // and including the first ')' after it, so nested parentheses in the original call's
-            // arguments leave a stray tail behind.
+            // and including the ')' that matches the first '(' after it, so nested parentheses in
+            // the original call's arguments are replaced with the call.
             int start = originalScript.IndexOf(oldMethodName);
 
             if (start == -1)
                 return originalScript;
 
-            // If no ')' follows the name, the script is returned unchanged and the redirection to
+            // If the call is not closed, the script is returned unchanged and the redirection to
             // doSetTestPageResult silently does not happen.
-            int end = originalScript.IndexOf(')', start);
+            int end = originalScript.IndexOf('(', start);
+            int depth = 0;
+            while (end != -1 && end < originalScript.Length)
+            {
+                if (originalScript[end] == '(')
+                    depth++;
+                else if (originalScript[end] == ')' && --depth == 0)
+                    break;
+                end++;
+            }
 
-            if( end == -1)
+            if( end == -1 || end == originalScript.Length)
                 return originalScript;
             else
                 end++;
