@@ -110,9 +110,8 @@ namespace com.sap.nw.nwbc.fioriruntime.util
             if (outputData.Contains("connect to server o.k."))
             {
               Log.Verbose("Ping was done successfully, output returns : " + outputData);
-              // Add runs only when the host is not yet cached, because a cached host returns
-              // earlier.
-              CachedDestinations.Add(host, port);
+              // The host keeps only the port that answered last.
+              CachedDestinations[host] = port;
               return true;
             }     
             else
