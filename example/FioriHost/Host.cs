@@ -182,7 +182,7 @@ namespace FioriHost
 
   public class RuntimeContent : IRuntimeContent
   {
-    public void CannotResolveIntent(string intent) => Console.WriteLine("host: CannotResolveIntent(\"" + intent + "\")");
+    public void CannotResolveIntent(string intent) => HostCalls.Add(nameof(CannotResolveIntent), intent);
 
     /// <summary>Keeps the version the page reported on the active connection.</summary>
     public void GetFlpVersion(string version)
