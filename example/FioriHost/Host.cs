@@ -132,7 +132,7 @@ namespace FioriHost
         return value;
       if (type.IsEnum)
         return Enum.Parse(type, value.ToString(), true);
-      if (type.IsPrimitive)
+      if (type.IsPrimitive || type == typeof(string))
         return System.Convert.ChangeType(value, type);
       return Activator.CreateInstance(type, value.ToString());
     }
