@@ -110,14 +110,16 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
       Assert.Contains(expected, StartAt(flpVersion).TestPage.TestPageGetTheme);
     }
 
-    [Fact]
-    public void TestPageResolveIntent_ForFlp2_ReplacesTheWholeNavigationCall()
+    [Theory]
+    [InlineData("2.0", "doSetTestPageResult(resolvedTarget.url);")]
+    [InlineData("1.120.0", "doSetTestPageResult(oResult.url);")]
+    public void TestPageResolveIntent_ForFlp2_ReplacesTheWholeNavigationCall(string flpVersion, string expected)
     {
-      var host = StartAt("2.0");
+      var host = StartAt(flpVersion);
 
       string script = host.TestPage.TestPageResolveIntent("Sales-display", new SessionId("7"));
 
-      Assert.Contains("doSetTestPageResult(resolvedTarget.url);", script);
+      Assert.Contains(expected, script);
       Assert.Equal(script.Count(c => c == '('), script.Count(c => c == ')'));
     }
 

@@ -124,8 +124,10 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
 
                 string script_t = FioriService.GetResolveIntentScript(EpcmNavMode.EmbeddedInFLP, intent, FioriService.CurrentFlpVersion, sessionId);
                 // The navigation call is swapped for a result report, so the test page gets the
-                // resolved URL instead of opening the target.
-                script = AdaptScript(script_t, "doNavigate", "doSetTestPageResult(resolvedTarget.url)");
+                // resolved URL instead of opening the target. Up to 1.133.x the scripts name the result
+                // oResult, from 1.134.x on resolvedTarget.
+                string result = ((FioriService.CurrentFlpVersion.Major < 1 || FioriService.CurrentFlpVersion.Minor < 134) && (FioriService.CurrentFlpVersion.Major < 2)) ? "oResult" : "resolvedTarget";
+                script = AdaptScript(script_t, "doNavigate", "doSetTestPageResult(" + result + ".url)");
                 // The intent text is concatenated inside a double-quoted JavaScript string, so a
                 // double quote in the intent ends that string early.
                 script = AdaptScript(script, "CannotResolveIbn", "doSetTestPageResult(\"Cannot resolve intent => " + intent + "\")");
