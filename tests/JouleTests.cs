@@ -37,7 +37,9 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
       host.Call("SetJouleBootstrapInfo \"https://page.example/j\" \"pagebot\" \"https://flp.example\"");
 
       Assert.False(host.Joule.IsJouleBootstrapInfoAvailable);
-      Assert.False(host.Connection.JouleBridge.AwaitIsJouleBootstrapInfoAvailable().IsCompleted);
+      var available = host.Connection.JouleBridge.AwaitIsJouleBootstrapInfoAvailable();
+      Assert.True(available.IsCompleted);
+      Assert.False(available.Result);
     }
 
     [Fact]

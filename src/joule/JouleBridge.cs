@@ -79,9 +79,13 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
     /// <param name="url">The URL of Joule.</param>
     public void SetJouleBootstrapInfo(string url, string botName, string flpOrigin)
     {
-      // Returns before the task below is completed, so AwaitIsJouleBootstrapInfoAvailable keeps
-      // waiting after a rejected admin URL.
-      if (_adminUrlRejected) return;
+      // After a rejected admin URL the page's values are ignored, but the awaited task is
+      // completed, so AwaitIsJouleBootstrapInfoAvailable answers false.
+      if (_adminUrlRejected)
+      {
+        _aquireJouleBootstrapInfoTcs.TrySetResult(true);
+        return;
+      }
 
       // Settings from the admin always take priority over values from the page.
       _jouleUrl = _jouleUrlByAdmin.IsSet()
