@@ -171,7 +171,7 @@ namespace com.sap.nw.nwbc.sapgui_com.api
       get
       {
         string folder = Environment.GetEnvironmentVariable("SAPGUI_DIR");
-        return folder.IsSet() ? Path.Combine(folder, "sapgui.exe") : null;
+        return folder.IsSet() ? Path.Combine(Path.GetFullPath(folder), "sapgui.exe") : null;
       }
     }
   }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Threading;
 using com.sap.nw.nwbc.config;
+using com.sap.nw.nwbc.config.ServiceLandscape;
 using com.sap.nw.nwbc.fioriruntime.core;
 using com.sap.nw.nwbc.fioriruntime.services;
 using com.sap.nw.nwbc.fioriruntime.session;
@@ -15,6 +16,7 @@ using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.api.windowexternal;
 using com.sap.nw.nwbc.model.runtime;
 using com.sap.nw.nwbc.remoting.implementation;
+using com.sap.nw.nwbc.sapgui_com.api;
 using com.sap.nw.nwbc.util;
 
 namespace FioriHost
@@ -30,16 +32,19 @@ namespace FioriHost
 
     /// <summary>
     /// Reads the launchpad URL as the host's command line, then NAME=value settings: password,
-    /// a configuration value, or else an environment variable such as SAPGUI_DIR.
+    /// SapGuiType of the landscape, a configuration value, or else an environment variable such as SAPGUI_DIR.
     /// </summary>
     public static Host Start(string url, params string[] settings)
     {
       CommandLineOptions.SapNwbcUrl = new SapNwbcUrl(url);
+      var sapGuiType = FlpSapGuiTypeID.UNKNOWN;
       foreach (string setting in settings)
       {
         string name = setting.Split('=')[0], value = setting.Substring(name.Length + 1);
         if (name == "password")
           CommandLineOptions.Password = value;
+        else if (name == "SapGuiType")
+          sapGuiType = (FlpSapGuiTypeID)Enum.Parse(typeof(FlpSapGuiTypeID), value);
         else if (Enum.TryParse(name, out CfgEnums key))
           NwbcConfiguration.Instance.SetSinglePropertyValue(key, value);
         else
@@ -56,6 +61,7 @@ namespace FioriHost
 
       FioriRuntime.Instance.Init(null);
       host.Connection = (FioriConnection)FioriRuntime.Instance.CreateTemporaryConnection(new Uri(url), CommandLineOptions.SapNwbcUrl, ConnectionType.Fiori);
+      ((LandscapeServiceFiori)host.Connection.LandscapeService).SapGuiType = sapGuiType;
       host.Connection.Connect(new CanvasWindowId(1));
       Console.WriteLine("connected: " + host.Connection.Url);
       host.Session = (SapFioriSession)host.Connection.CreateSession(new Node(host.Connection, host.Connection.Url));
@@ -159,7 +165,8 @@ namespace FioriHost
           else if (c == '{' || c == '[') depth++;
           else if (c == '}' || c == ']') depth--;
         }
-        arguments.Add(new JavaScriptSerializer().DeserializeObject(text.Substring(start, i - start)));
+        string literal = text.Substring(start, i - start);
+        arguments.Add(literal == "null" ? null : new JavaScriptSerializer().DeserializeObject(literal));
       }
       return arguments;
     }
