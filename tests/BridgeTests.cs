@@ -94,8 +94,7 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
     [Fact]
     public void DoNavigate_ToATransactionOfANativeWebguiConnection_NeedsNiPing()
     {
-      var host = TestHost.Start(TestHost.Url, "SAPGUI_DIR=" + TestHost.SapguiDir);
-      ((LandscapeServiceFiori)host.Connection.LandscapeService).SapGuiType = FlpSapGuiTypeID.NATIVE_WEBGUI;
+      var host = TestHost.Start(TestHost.Url, "SAPGUI_DIR=" + TestHost.SapguiDir, "SapGuiType=NATIVE_WEBGUI");
 
       Assert.Equal(false, host.Call("doNavigate \"http://127.0.0.1:" + TestHost.ClosedPort() + "/gui?~transaction=SE80\""));
       Assert.Null(Navigated);
