@@ -114,6 +114,12 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
       Assert.StartsWith("NavigateInUi(\"Orders\" QL:SE80 https://flp.example/gui?~transaction=SE80 [", Navigated);
       Assert.Contains("flp=https://flp.example/other", Navigated);
       Assert.Contains("autoOpenJoule=True", Navigated);
+
+      postBody["sap-flp-params"] = "not json";
+      epcm.doNavigate("/gui?~transaction=SE81", "inplace", null, null, null, "Orders", null, postBody);
+      Host.Pump();
+
+      Assert.StartsWith("NavigateInUi(\"Orders\" QL:SE81 ", Navigated);
     }
 
     [Fact]

@@ -52,6 +52,17 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
     }
 
     [Fact]
+    public void ServiceNamedBeforeTheListIsLoaded_GetsOneConnection()
+    {
+      var runtime = new FioriRuntime();
+      var service = new LandscapeServiceFiori();
+
+      runtime.EvServiceRenamed(service, null, "NAMED");
+
+      Assert.Equal("NAMED", runtime.Connections.Single(c => c.LandscapeService == service).Name);
+    }
+
+    [Fact]
     public void CreateTemporaryConnection_AddsAnInvisibleUnsavedServiceToTheDefaultWorkspace()
     {
       var host = TestHost.Start();

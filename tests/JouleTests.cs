@@ -1,5 +1,10 @@
 using System.Linq;
+using com.sap.nw.nwbc.config.ServiceLandscape;
+using com.sap.nw.nwbc.fioriruntime.core;
+using com.sap.nw.nwbc.model.api;
+using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.runtime;
+using com.sap.nw.nwbc.sapgui_com.api;
 using Xunit;
 
 namespace com.sap.nw.nwbc.fioriruntime.tests
@@ -23,9 +28,21 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
       string script = host.Joule.WebClientBridgeScript;
       Assert.Contains("\"https://joule.example/webclient.js\"", script);
       Assert.Contains("\"adminbot\"", script);
-      Assert.Equal("https://page.example/joule/adminbot", host.Joule.StandaloneJouleUrl);
+      Assert.Equal("https://joule.example/joule/adminbot", host.Joule.StandaloneJouleUrl);
       Assert.Equal("https://flp2.example/sapdas_bc_webclient_bridge", host.Joule.WebClientBridgeUrl);
       Assert.True(host.Connection.JouleBridge.AwaitIsJouleBootstrapInfoAvailable().Result);
+    }
+
+    [Fact]
+    public void WebclientBridgeUrl_IsTheLaunchpadOriginAndBridgePath()
+    {
+      TestHost.Start(TestHost.Url, AdminJoule);
+      var service = new LandscapeServiceFiori { Url = "https://flp.example/sap/bc/ui2/flp#Shell-home" };
+      var connection = new FioriConnection(FioriRuntime.Instance, ConnectionState.Default, ConnectionType.Fiori, service);
+
+      connection.Connect(new CanvasWindowId(2));
+
+      Assert.Equal("https://flp.example/sapdas_bc_webclient_bridge", connection.JouleBridge.WebClientBridgeUrl);
     }
 
     [Fact]

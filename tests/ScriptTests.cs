@@ -56,6 +56,7 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
       string script = Resolve("#Sales-display?a=1&b=x&sap-system-data=%7B%22id%22%3A1%7D&sap-xapp-state-data=%7B%22k%22%3A2%7D", "1.120.0");
 
       Assert.Contains("\"params\": {\"a\":1,\"b\":\"x\",\"sap-system\":{\"id\":1},\"sap-xapp-state-data\":JSON.stringify({\"k\":2}),\"sap-ushell-navmode\":\"explace\"}", script);
+      Assert.Contains("\"params\": {\"flag\":\"\",\"sap-ushell-navmode\":\"explace\"}", Resolve("#Sales-display?flag&", "1.120.0"));
     }
 
     [Fact]
@@ -86,7 +87,8 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
       Assert.Contains("window.external.getPrivateEpcm().doSetTestPageResult(oVersionInfo.version);\n", version);
       Assert.DoesNotContain("doSetFlpVersion", version);
       Assert.Equal("1.120.0", reported);
-      Assert.Contains("doSetTestPageResult(\"Cannot resolve intent => #Sales-display\")", host.TestPage.TestPageResolveIntent("Sales-display", new SessionId("5")));
+      Assert.Contains("doSetTestPageResult(\"Cannot resolve intent => \" + \"#Sales-display\")", host.TestPage.TestPageResolveIntent("Sales-display", new SessionId("5")));
+      Assert.Contains("\"Cannot resolve intent => \" + \"#Sales-\\u0022display\")", host.TestPage.TestPageResolveIntent("Sales-\"display", new SessionId("5")));
       Assert.Equal("", host.TestPage.TestPageResolveIntent("", new SessionId("5")));
     }
 
@@ -103,7 +105,7 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
     }
 
     [Theory]
-    [InlineData("1.133.0", "GetUI5Theme(sap.ushell.Container.getUser().getTheme(")]
+    [InlineData("1.133.0", "doSetTestPageResult(sap.ushell.Container.getUser().getTheme(")]
     [InlineData("1.134.0", "doSetTestPageResult(SAPBusinessClient.getTheme())")]
     public void TestPageTheme_FollowsTheFlpVersion(string flpVersion, string expected)
     {

@@ -113,7 +113,9 @@ namespace com.sap.nw.nwbc.fioriruntime.core
                     ConnectionState.Default,
                     ConnectionType.Fiori,
                     service);
-                _connections.Add(connection);
+                // Loads the list first, which may already hold the service.
+                if (FioriConnectionByService(service) == null)
+                    _connections.Add(connection);
             }
             else
             {

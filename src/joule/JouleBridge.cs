@@ -44,7 +44,7 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
           // If fioriUrl is not absolute, currentUri is null and the catch below logs the error.
           Uri.TryCreate(fioriUrl, UriKind.Absolute, out Uri currentUri);
           // Keeps only the scheme and authority of the FLP URL and appends the bridge path.
-          _webclientBridgeUrl = currentUri.OriginalString.Replace(currentUri.PathAndQuery, "") + "/sapdas_bc_webclient_bridge";
+          _webclientBridgeUrl = currentUri.GetLeftPart(UriPartial.Authority) + "/sapdas_bc_webclient_bridge";
         } catch {
           Log.Error("Could not create WebclientBridgeUrl at startup");
         }
@@ -108,9 +108,9 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
       {
         _webclientBridgeUrl = flpOrigin + "/sapdas_bc_webclient_bridge";
       }
-      if (Uri.TryCreate(url, UriKind.Absolute, out var parsedUrl) && parsedUrl.Authority.IsSet() && _jouleBotName.IsSet())
+      if (Uri.TryCreate(_jouleUrl, UriKind.Absolute, out var parsedUrl) && parsedUrl.Authority.IsSet() && _jouleBotName.IsSet())
       {
-        // Built from the page's url even when the admin URL is used for _jouleUrl.
+        // Built from the Joule URL in use: the admin's, else the page's once it passed the HTTPS check.
         _standaloneJouleUrl = $"{parsedUrl.Scheme}://{parsedUrl.Authority}/joule/{_jouleBotName}";
       }
       // The guard allows repeated calls; SetResult would throw on a second completion.

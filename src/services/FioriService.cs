@@ -147,15 +147,14 @@ namespace com.sap.nw.nwbc.fioriruntime.services
         if (indexActionIntentParamSeperator >= 0)
         {
           var intentParameterString = enrichedIntent.Substring(enrichedIntent.IndexOf("?", StringComparison.InvariantCulture) + 1);
-          var intentParameters = intentParameterString.Split('&');
+          var intentParameters = intentParameterString.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
           
           foreach (string param in intentParameters)
           {
             var paramKeyValue = param.Split('=');
             var paramKey = paramKeyValue[0];
-            // A parameter with no '=' throws an IndexOutOfRangeException here; the method does not
-            // catch it.
-            var paramValue = ConvertUtils.UrlDecode(paramKeyValue[1]);
+            // A parameter with no '=' has an empty value.
+            var paramValue = ConvertUtils.UrlDecode(paramKeyValue.Length > 1 ? paramKeyValue[1] : "");
             
             // Values that parse as JSON are put into the script as literal objects, not as
             // strings; sap-system-data is renamed to the sap-system key.
@@ -179,7 +178,7 @@ namespace com.sap.nw.nwbc.fioriruntime.services
           }
           
           // Drops the trailing comma left by the loop.
-          intentParameter = intentParameter.Substring(0, intentParameter.Length-1);
+          intentParameter = intentParameter.TrimEnd(',');
           intentParameter = intentParameters.Length > 0 ? ",\"params\": {" + intentParameter + "}": "";
         }
          

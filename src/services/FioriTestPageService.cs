@@ -87,7 +87,7 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
                     // deprecated strategy for up to 1.133.x
                     script =
     @"try {
-	window.external.getPrivateEpcm().GetUI5Theme(sap.ushell.Container.getUser().getTheme(sap.ushell.User.prototype.constants.themeFormat.THEME_NAME_PLUS_URL));
+	window.external.getPrivateEpcm().doSetTestPageResult(sap.ushell.Container.getUser().getTheme(sap.ushell.User.prototype.constants.themeFormat.THEME_NAME_PLUS_URL));
 } catch (error) {
 	window.external.getPrivateEpcm().doSetTestPageResult(""Error getting user info:"", error);
 };
@@ -128,9 +128,9 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
                 // oResult, from 1.134.x on resolvedTarget.
                 string result = ((FioriService.CurrentFlpVersion.Major < 1 || FioriService.CurrentFlpVersion.Minor < 134) && (FioriService.CurrentFlpVersion.Major < 2)) ? "oResult" : "resolvedTarget";
                 script = AdaptScript(script_t, "doNavigate", "doSetTestPageResult(" + result + ".url)");
-                // The intent text is concatenated inside a double-quoted JavaScript string, so a
-                // double quote in the intent ends that string early.
-                script = AdaptScript(script, "CannotResolveIbn", "doSetTestPageResult(\"Cannot resolve intent => " + intent + "\")");
+                // The intent is put in as its own JavaScript string literal, so a double quote in it
+                // stays text.
+                script = AdaptScript(script, "CannotResolveIbn", "doSetTestPageResult(\"Cannot resolve intent => \" + " + JsonSerializer.Serialize(intent) + ")");
             }
 
             return GetPrettyScript(script);
@@ -144,7 +144,8 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
             // is returned, possibly an empty dictionary.
             try
             {
-                JsonElement root = JsonDocument.Parse(json).RootElement;
+                using JsonDocument document = JsonDocument.Parse(json);
+                JsonElement root = document.RootElement;
 
                 if (root.TryGetProperty("applications", out var apps) && apps.ValueKind == JsonValueKind.Object)
                 {
@@ -221,7 +222,8 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
             
             try
             {
-                JsonElement root = JsonDocument.Parse(json).RootElement;
+                using JsonDocument document = JsonDocument.Parse(json);
+                JsonElement root = document.RootElement;
 
                 if (root.TryGetProperty("targetMappings", out var tms))
                 {

@@ -628,6 +628,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
             JsonElement xAppStateData;
             resolveData.RootElement.TryGetProperty("sap-xapp-state-data", out xAppStateData);
             resolvedXAppState = xAppStateData.ToString();
+            resolveData.Dispose();
           }
         }
         else
@@ -692,7 +693,9 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
               flpConnection.FlpParams = flpParamsValue;
             
             JavaScriptSerializer javaScriptSerializer = new JavaScriptSerializer();
-            object jsonParams = javaScriptSerializer.DeserializeObject(flpParamsValue);
+            object jsonParams = null;
+            // A value that is not JSON carries no parameters; the navigation goes on without them.
+            try { jsonParams = javaScriptSerializer.DeserializeObject(flpParamsValue); } catch { }
             if (jsonParams is Dictionary<string, object>)
             {
               Dictionary<string, object> paramsDict = (Dictionary<string, object>)jsonParams;
