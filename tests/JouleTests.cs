@@ -1,10 +1,7 @@
 using System.Linq;
 using com.sap.nw.nwbc.config.ServiceLandscape;
-using com.sap.nw.nwbc.fioriruntime.core;
-using com.sap.nw.nwbc.model.api;
 using com.sap.nw.nwbc.model.api.runtime;
 using com.sap.nw.nwbc.model.runtime;
-using com.sap.nw.nwbc.sapgui_com.api;
 using Xunit;
 
 namespace com.sap.nw.nwbc.fioriruntime.tests
@@ -36,13 +33,12 @@ namespace com.sap.nw.nwbc.fioriruntime.tests
     [Fact]
     public void WebclientBridgeUrl_IsTheLaunchpadOriginAndBridgePath()
     {
-      TestHost.Start(TestHost.Url, AdminJoule);
-      var service = new LandscapeServiceFiori { Url = "https://flp.example/sap/bc/ui2/flp#Shell-home" };
-      var connection = new FioriConnection(FioriRuntime.Instance, ConnectionState.Default, ConnectionType.Fiori, service);
+      var host = TestHost.Start(TestHost.Url, AdminJoule);
+      ((LandscapeServiceFiori)host.Connection.LandscapeService).Url = "https://flp.example/sap/bc/ui2/flp#Shell-home";
 
-      connection.Connect(new CanvasWindowId(2));
+      host.Connection.Connect(new CanvasWindowId(2));
 
-      Assert.Equal("https://flp.example/sapdas_bc_webclient_bridge", connection.JouleBridge.WebClientBridgeUrl);
+      Assert.Equal("https://flp.example/sapdas_bc_webclient_bridge", host.Connection.JouleBridge.WebClientBridgeUrl);
     }
 
     [Fact]
