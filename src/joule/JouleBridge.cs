@@ -29,14 +29,14 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
     /// </summary>
     public JouleBridge(string fioriUrl)
     {
-      var configuredJouleUrl = ((ConfigurationAccessor<CfgEnums>)NwbcConfiguration.Instance)
+      var configuredJouleUrl = NwbcConfiguration.Instance
         .GetSinglePropertyValue<string>(CfgEnums.RTP_JOULE_URL);
       // An admin URL that is not HTTPS becomes null here and shows an error dialog.
       _jouleUrl = _jouleUrlByAdmin = ValidateHttpsUrl(configuredJouleUrl);
       // Once the admin URL is rejected, SetJouleBootstrapInfo ignores what the page sends, so
       // there is no fallback to a page-supplied URL.
       _adminUrlRejected = configuredJouleUrl.IsSet() && !_jouleUrlByAdmin.IsSet();
-      _jouleBotName = _botNameByAdmin = ((ConfigurationAccessor<CfgEnums>)NwbcConfiguration.Instance)
+      _jouleBotName = _botNameByAdmin = NwbcConfiguration.Instance
         .GetSinglePropertyValue<string>(CfgEnums.RTP_JOULE_BOT_NAME);
       
       if (_jouleUrlByAdmin.IsSet() && _botNameByAdmin.IsSet()) {
@@ -125,7 +125,7 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
     public async Task<bool> AwaitIsJouleBootstrapInfoAvailable()
     {
       // When Joule is disabled, this returns false at once and does not wait for the page.
-      if (((ConfigurationAccessor<CfgEnums>)NwbcConfiguration.Instance).GetSinglePropertyValue<bool>(CfgEnums.RTP_JOULE_ENABLED))
+      if (NwbcConfiguration.Instance.GetSinglePropertyValue<bool>(CfgEnums.RTP_JOULE_ENABLED))
       {
         await _aquireJouleBootstrapInfoTcs.Task;
         return IsJouleBootstrapInfoAvailable;

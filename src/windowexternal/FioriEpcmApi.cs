@@ -771,12 +771,12 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           {
             string tartgetUrl = connectionUri + intent;
             targetNode = new MutableNode(conn, (targetTitle as string) ?? "Home", nodeId, tartgetUrl,
-                                          (CanvasAppType)(CanvasAppType.CANVAS_APP_TYPE_SAP_GUI | CanvasAppType.CANVAS_APP_TYPE_CANVAS_INSTANCE_0_PAGE));
+                                          CanvasAppType.CANVAS_APP_TYPE_SAP_GUI | CanvasAppType.CANVAS_APP_TYPE_CANVAS_INSTANCE_0_PAGE);
           }
           else
           {
             targetNode = new MutableNode(conn, (targetTitle as string) ?? "SAP GUI", nodeId, target,
-                                          (CanvasAppType)(CanvasAppType.CANVAS_APP_TYPE_SAP_GUI | CanvasAppType.CANVAS_APP_TYPE_INTERNAL_IFRAME), flpUrl);
+                                          CanvasAppType.CANVAS_APP_TYPE_SAP_GUI | CanvasAppType.CANVAS_APP_TYPE_INTERNAL_IFRAME, flpUrl);
           }
 
           if (target.Contains(FlpUtil.EpFlpTransactionViewPrefix))

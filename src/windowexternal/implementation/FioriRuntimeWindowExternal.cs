@@ -63,7 +63,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal.implementation
             _epcm = new FioriEpcmApi(Features.NWBCX_SUPPORTS_ALL, correspondingSession.ScriptExecutor);
             _correspondingSession = correspondingSession;
             // Back-reference lets the EPCM bridge reach this window.external object.
-            _epcm.WindowExternal = (WindowExternalAbstract)this;
+            _epcm.WindowExternal = this;
 
             _console = new JsConsole();
 
