@@ -208,21 +208,16 @@ namespace com.sap.nw.nwbc.fioriruntime.core
 
         private static LandscapeService CreateTempLandscapeService(Uri uri, SapNwbcUrl sapNwbcUrl, ConnectionType type)
         {
-            string userParam = sapNwbcUrl.User;
-            string authority = uri.Authority;
-
-            LandscapeService service = new LandscapeServiceFiori
+            return new LandscapeServiceFiori
             {
                 ToBeSaved = false,
-                Name = authority,
+                Name = uri.Authority,
                 IsInvisible = true,
                 Url = uri.GetLeftPart(UriPartial.Path),
-                User = userParam,
+                User = sapNwbcUrl.User,
                 Language = sapNwbcUrl.Language,
                 Client = sapNwbcUrl.AbapClient
             };
-
-            return service;
         }
     }
 }

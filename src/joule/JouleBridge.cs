@@ -142,7 +142,6 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
     {
       get
       {
-        string replacedJsOfWebClientBridgeScript;
         if (!_jouleWebClientBridgeScript.IsSet())
         {
           try
@@ -155,11 +154,9 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
           }
         }
         // Throws if the script failed to load, because _jouleWebClientBridgeScript is still null.
-        replacedJsOfWebClientBridgeScript = _jouleWebClientBridgeScript
+        return _jouleWebClientBridgeScript
           .Replace("{{JOULE_URL}}", _jouleUrl )
           .Replace("{{JOULE_BOT_NAME}}", _jouleBotName );
-
-        return replacedJsOfWebClientBridgeScript;
       }
     }
     

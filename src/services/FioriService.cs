@@ -73,11 +73,10 @@ namespace com.sap.nw.nwbc.fioriruntime.services
     {
       get
       {
-        string script = "sap.ui.require([\"sap/ui/VersionInfo\"], function(VersionInfo) {" + 
+        return "sap.ui.require([\"sap/ui/VersionInfo\"], function(VersionInfo) {" + 
           "VersionInfo.load().then(function(oVersionInfo) {" +  
           "  window.external.getPrivateEpcm().doSetFlpVersion(oVersionInfo.version);" +
           "});});";
-        return script;
       }
     }
     
@@ -86,12 +85,10 @@ namespace com.sap.nw.nwbc.fioriruntime.services
       get
       {
         // Every hash change in the FLP is forwarded to the host with both the new and old hash.
-        string script = "function onHashChanged(newHash, oldHash){\n" + 
+        return "function onHashChanged(newHash, oldHash){\n" + 
           "  window.external.getPrivateEpcm().FlpHashChanged(newHash, oldHash);\n" +
           "}\n\n" + 
           "window.hasher.changed.add(onHashChanged.bind(this), this);";
-
-        return script;
       }
     }
     
@@ -112,7 +109,7 @@ namespace com.sap.nw.nwbc.fioriruntime.services
         && flpVersion.Major < 2)
       {
 
-        var resolveIntentScript = "sap.ushell.Container.getService(\"NavTargetResolution\").resolveHashFragment(" +
+        script = "sap.ushell.Container.getService(\"NavTargetResolution\").resolveHashFragment(" +
           ToJsString(enrichedIntent) + 
         ").done(function (oResult){" + 
           "window.external.getPrivateEpcm().doNavigate(oResult.url+" + 
@@ -122,7 +119,6 @@ namespace com.sap.nw.nwbc.fioriruntime.services
           "window.external.getPrivateEpcm().CannotResolveIbn(" +
           ToJsString(intent) + ");" + 
         "})";
-        script = resolveIntentScript;
       }
       else
       {
@@ -188,8 +184,7 @@ namespace com.sap.nw.nwbc.fioriruntime.services
           // from 2.x.
           var paramScript = (flpVersion.Minor < 145 && flpVersion.Major < 2) ? "null" : @"JSON.stringify(resolvedTarget['flp-params'])";
 
-          string resolveIntentScript = "" +
-            "sap.ui.require([\"sap/ushell/api/SAPBusinessClient\"],async (SAPBusinessClient) => {" +
+          script = "sap.ui.require([\"sap/ushell/api/SAPBusinessClient\"],async (SAPBusinessClient) => {" +
             "try { const resolvedTarget = await SAPBusinessClient.resolveNavigationTarget({" +
             "\"target\": {" +
               "\"semanticObject\": " + ToJsString(sembObj) + "," +
@@ -200,11 +195,10 @@ namespace com.sap.nw.nwbc.fioriruntime.services
               "null,null,null,resolvedTarget.text," + paramScript + ");}" +
             " catch (e) {window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString("#" + sembObj + "-" + action) + ");}" +
             "})";
-          script = resolveIntentScript;
         }
         else
         {
-          var legacyScript = "sap.ushell.Container.getService(\"NavTargetResolution\").resolveTarget( {" +
+          script = "sap.ushell.Container.getService(\"NavTargetResolution\").resolveTarget( {" +
             "\"target\": {" + 
               "\"semanticObject\": " + ToJsString(sembObj) + "," +
               "\"action\": " + ToJsString(action) + "}" + 
@@ -213,17 +207,13 @@ namespace com.sap.nw.nwbc.fioriruntime.services
               "window.external.getPrivateEpcm().doNavigate(oResult.url+" + ToJsString(ConvertUtils.UrlEncode(intent) + "#sapNwbcCallingSession" + id) + "," + (int)  mode + 
               ",null,null,null,oResult.text);}).fail(function(){"+
               "window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString("#" + sembObj + "-" + action) + ");})";
-
-          script = legacyScript;
         }
       }
 
       // Focus then blur is run after the navigation script is started.
       script += ";window.focus();window.blur();";
      
-      script = WrappWithTryCatch(script);
-     
-      return script;
+      return WrappWithTryCatch(script);
     }
 
     private string EnrichIntent(EpcmNavMode mode, string intent)

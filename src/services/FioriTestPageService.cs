@@ -31,9 +31,8 @@ namespace com.sap.nw.nwbc.fioriruntime.services
         {
             get
             {
-                string script = FioriService.FlpVersionScript;
-                string script_t = AdaptScript(script, "doSetFlpVersion", "doSetTestPageResult(oVersionInfo.version)");
-                return GetPrettyScript(script_t);
+                string script = AdaptScript(FioriService.FlpVersionScript, "doSetFlpVersion", "doSetTestPageResult(oVersionInfo.version)");
+                return GetPrettyScript(script);
             }
         }
 
@@ -41,13 +40,12 @@ namespace com.sap.nw.nwbc.fioriruntime.services
         {
             get
             {
-                string script = FioriService.CurrentUserIdScript;
-                string script_t = AdaptScript(script, "SetCurrentUser", "doSetTestPageResult(userId)");
+                string script = AdaptScript(FioriService.CurrentUserIdScript, "SetCurrentUser", "doSetTestPageResult(userId)");
                 // A second pass replaces a later occurrence of the same call, because each
                 // AdaptScript call rewrites only the first match still left in the text.
-                script_t = AdaptScript(script_t, "SetCurrentUser", "doSetTestPageResult(userId)");
-                script_t = AdaptScript(script_t, "console.error", "window.external.getPrivateEpcm().doSetTestPageResult(\"Error getting user info:\", error)");
-                return GetPrettyScript(script_t);
+                script = AdaptScript(script, "SetCurrentUser", "doSetTestPageResult(userId)");
+                script = AdaptScript(script, "console.error", "window.external.getPrivateEpcm().doSetTestPageResult(\"Error getting user info:\", error)");
+                return GetPrettyScript(script);
             }
         }
 
@@ -122,12 +120,12 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
                 if (!intent.StartsWith("#"))
                     intent = "#" + intent;
 
-                string script_t = FioriService.GetResolveIntentScript(EpcmNavMode.EmbeddedInFLP, intent, FioriService.CurrentFlpVersion, sessionId);
+                script = FioriService.GetResolveIntentScript(EpcmNavMode.EmbeddedInFLP, intent, FioriService.CurrentFlpVersion, sessionId);
                 // The navigation call is swapped for a result report, so the test page gets the
                 // resolved URL instead of opening the target. Up to 1.133.x the scripts name the result
                 // oResult, from 1.134.x on resolvedTarget.
                 string result = ((FioriService.CurrentFlpVersion.Major < 1 || FioriService.CurrentFlpVersion.Minor < 134) && (FioriService.CurrentFlpVersion.Major < 2)) ? "oResult" : "resolvedTarget";
-                script = AdaptScript(script_t, "doNavigate", "doSetTestPageResult(" + result + ".url)");
+                script = AdaptScript(script, "doNavigate", "doSetTestPageResult(" + result + ".url)");
                 // The intent is put in as its own JavaScript string literal, so a double quote in it
                 // stays text.
                 script = AdaptScript(script, "CannotResolveIbn", "doSetTestPageResult(\"Cannot resolve intent => \" + " + JsonSerializer.Serialize(intent) + ")");
@@ -295,10 +293,7 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
             else
                 end++;
 
-            string t1 = originalScript.Substring(0, start);
-            string t3 = originalScript.Substring(end);
-            string final = t1 + newMethodCall + t3;
-            return final;
+            return originalScript.Substring(0, start) + newMethodCall + originalScript.Substring(end);
         }
 
         /// <summary>
@@ -307,16 +302,14 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
         /// </summary>
         private string GetPrettyScript(string originalScript)
         {
-            string result = originalScript;
             try
             {
-                result = PrettyPrintJs(originalScript);
+                return PrettyPrintJs(originalScript);
             }
             catch
             {
-                result = originalScript;
+                return originalScript;
             }
-            return result;
         }
 
         /// <summary>

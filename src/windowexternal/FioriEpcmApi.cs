@@ -43,7 +43,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     private object __flpInterface;
     public void NotifyUserActive()
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         if (_flpScriptExecuter != null)
           _flpScriptExecuter.Invoke(__flpInterface, "notifyUserActivity", null);
@@ -52,7 +52,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public async Task<bool> IsAnyAppKeptAlive()
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         if (_flpScriptExecuter != null)
         {
@@ -69,9 +69,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
               IJavascriptResponse response = (IJavascriptResponse)returnValue;
               try
               {
-                object result = response.Result;
-                bool boolResult = Convert.ToBoolean(result);
-                return boolResult;
+                return Convert.ToBoolean(response.Result);
               }
               catch (Exception ex1)
               {
@@ -112,8 +110,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           IJavascriptResponse response = (IJavascriptResponse)returnValue;
           try
           {
-            object result = response.Result;
-            _flpSessionTimeoutMinutes = Convert.ToInt32(result);
+            _flpSessionTimeoutMinutes = Convert.ToInt32(response.Result);
             _isFlpSessionTimeoutSet = true;
           }
           catch (Exception ex1)
@@ -152,7 +149,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     // IBN cannot be resolved though WP not 1..m executed tile
     public void CannotResolveIbn(string intent)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         RuntimeServices.RuntimeContent.CannotResolveIntent(intent);
       }
@@ -160,7 +157,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void LogError(string errorText)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         Log.Error("FioriEpcmApi: " + errorText);
       }
@@ -168,7 +165,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void doSetTestPageResult(object result)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         RuntimeServices.FioriTestPage.FireTestPageResultReturned(result);
       }
@@ -176,22 +173,19 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void doSetFlpVersion(string versionString)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
-        using (var f2 = new Footprint())
-        {
-          Log.Verbose("Received FLP version from injected call:" + versionString);
-          RuntimeServices.RuntimeContent.GetFlpVersion(versionString);
-          // Called after the version is passed on, so post-logon scripting runs with the version
-          // already known.
-          doEventFlpPostLogonScripting();
-        }
+        Log.Verbose("Received FLP version from injected call:" + versionString);
+        RuntimeServices.RuntimeContent.GetFlpVersion(versionString);
+        // Called after the version is passed on, so post-logon scripting runs with the version
+        // already known.
+        doEventFlpPostLogonScripting();
       }
     }
 
     public void SetCurrentUser(String user)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         Log.Verbose("Received current FLP user from injected call: " + user);
         RuntimeServices.UiCallbacks.ApplyFlpUser(user);
@@ -200,7 +194,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void GetUI5Theme(string themeResult)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         DateTime now = DateTime.Now;
         // Calls within 4 seconds of the previous call are dropped, and each dropped call also
@@ -220,7 +214,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void GetUI5Logo(string logo, string themeResult)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         DateTime now = DateTime.Now;
         // Same 4 second suppression as for the theme; the timestamp is only refreshed by an
@@ -254,7 +248,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void SetLanguage(string language, string tabId)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         RuntimeServices.UiCallbacks.ApplyFlpLanguage(language, tabId);
       }
@@ -292,7 +286,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           var conn = WindowExternal.Session.Connection;
           if (conn is FioriConnection)
           {
-            using (var f = new Footprint())
+            using (new Footprint())
             {
               RuntimeServices.UiCallbacks.NotifyFlpReady(TabId);
               ((FioriConnection)conn).FlpReadyToUse = true;
@@ -330,7 +324,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         var conn = this.WindowExternal?.Session?.Connection;
         if (conn is FioriConnection)
         {
-          using (var f = new Footprint())
+          using (new Footprint())
           {
             RuntimeServices.UiCallbacks.NotifyFlpReady(TabId);
             ((FioriConnection)conn).FlpReadyToUse = true;
@@ -362,7 +356,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         var conn = this.WindowExternal?.Session?.Connection;
         if (conn is FioriConnection)
         {
-          using (var f = new Footprint())
+          using (new Footprint())
           {
             RuntimeServices.UiCallbacks.FlpPostLogonScripting(TabId);
             if (CommandLineOptions.SapNwbcUrl?.Intent?.IsSet() == true)
@@ -384,7 +378,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void UI5ThemeChanged()
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         RuntimeServices.UiCallbacks.OnFlpThemeChanged();
       }
@@ -392,7 +386,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void FlpHashChanged(string newHash, string oldHash)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         RuntimeServices.UiCallbacks.OnFlpHashChanged(newHash, oldHash);
       }
@@ -400,7 +394,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void SetJouleBootstrapInfo(string url, string botName, string flpOrigin)
     {
-      using (var f = new Footprint(null, "url: ", url, ", botName: ", botName, ", flpOrigin: ", flpOrigin))
+      using (new Footprint(null, "url: ", url, ", botName: ", botName, ", flpOrigin: ", flpOrigin))
       {
         var conn = RuntimeServices.Connections.ActiveConnection as FioriConnection;
         if (conn != null && conn.JouleBridge != null)
@@ -412,7 +406,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public override String getNwbcFeatureBits()
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         FeatureBits bits = new FeatureBits();
         FioriConnection conn = RuntimeServices.Connections.ActiveConnection as FioriConnection;
@@ -434,7 +428,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public void doLogOff(string logOffUrl)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         RuntimeServices.UiCallbacks.LogOffInUi(logOffUrl);
       }
@@ -473,7 +467,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
       /// <returns>Opened FLP tab.</returns>
       public string NavigateInNewTab(string target, object history = null, object targetTitle = null, object context = null, object postBodyObj = null)
       {
-        using (var f = new Footprint(null, ", target=", target))
+        using (new Footprint(null, ", target=", target))
         {
           // Tab id comes from the current tick count, so two calls within the same tick would
           // produce the same id.
@@ -496,7 +490,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
       /// <param name="tabId">The name of the tab ID to close</param>
       public void CloseTab(string tabId)
       {
-        using (var f = new Footprint(null, ", tabId=", tabId))
+        using (new Footprint(null, ", tabId=", tabId))
         {
           if (tabId.IsSet())
           {
@@ -512,7 +506,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
       /// <param name="tabId">The name of the tab ID to select</param>
       public void SelectTab(string tabId)
       {
-        using (var f = new Footprint(null, ", tabId=", tabId))
+        using (new Footprint(null, ", tabId=", tabId))
         {
           if (tabId.IsSet())
           {
@@ -528,7 +522,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
       /// <returns>The current tab status</returns>
       public string GetTabStatus(string tabId)
       {
-        using (var f = new Footprint(null, ", tabId=", tabId))
+        using (new Footprint(null, ", tabId=", tabId))
         {
           if (tabId.IsSet())
           {
@@ -545,7 +539,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         object winName = null, object history = null, object targetTitle = null,
         object context = null, object postBodyObj = null)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         return doNavigateInternal(target, mode0, winFeatures, winName, history,
             targetTitle, context, postBodyObj, null);
@@ -556,7 +550,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         object winName = null, object history = null, object targetTitle = null,
         object context = null, object postBodyObj = null, string tabId = null)
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         if (!target.IsSet())
           return false;
@@ -769,8 +763,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           // plus intent; everything else opens the target URL in an internal iframe.
           if (intent.IsSet() && sapguiUrl.Service == null && !sapguiUrl.Transaction.IsSet())
           {
-            string tartgetUrl = connectionUri + intent;
-            targetNode = new MutableNode(conn, (targetTitle as string) ?? "Home", nodeId, tartgetUrl,
+            targetNode = new MutableNode(conn, (targetTitle as string) ?? "Home", nodeId, connectionUri + intent,
                                           CanvasAppType.CANVAS_APP_TYPE_SAP_GUI | CanvasAppType.CANVAS_APP_TYPE_CANVAS_INSTANCE_0_PAGE);
           }
           else
@@ -855,10 +848,9 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     {
       try
       {
-        JsonDoc jsonData = JsonDoc.Parse(jsonString);
-        return jsonData;
+        return JsonDoc.Parse(jsonString);
       }
-      catch (Exception ex)
+      catch (Exception)
       {
         return null;
       }
@@ -899,7 +891,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     private void NavigateFlpStartupUrl()
     {
-      using (var f = new Footprint())
+      using (new Footprint())
       {
         // Without a complete startup URL the intent is kept for a later ready signal.
         if (!CommandLineOptions.SapNwbcUrl.CompleteUrl.IsSet())

@@ -100,8 +100,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal.implementation
 
         public override string ToString()
         {
-            String retVal = "FioriEpcmApi#" + _instanceNumber;
-            return retVal;
+            return "FioriEpcmApi#" + _instanceNumber;
         }
 
         public void doLogOff(String logOffUrl)
@@ -110,12 +109,9 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal.implementation
             {
 
                 // trigger event
-                FioriRuntime wrt = FioriRuntime.Instance;
-
-                IRuntimeEvents evts = wrt.GetFoundationEvents();
                 // Logoff is raised as a runtime event; the URL is passed through unchecked and the
                 // handler decides what to do with it.
-                evts.EvDemandLogOff(logOffUrl);
+                FioriRuntime.Instance.GetFoundationEvents().EvDemandLogOff(logOffUrl);
             }
         }
 
@@ -181,11 +177,8 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal.implementation
                     // set the navigation target
                     navContext.NavigationMode = mode.ToLsapiNavMode();
                     
-                    FioriRuntime wrt = FioriRuntime.Instance;
-
                     // trigger event
-                    IRuntimeEvents evts = wrt.GetFoundationEvents();
-                    evts.OnNavigate(navContext);
+                    FioriRuntime.Instance.GetFoundationEvents().OnNavigate(navContext);
                 }
                 else
                 {
