@@ -23,7 +23,7 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
     string _jouleBotName;
     string _webclientBridgeUrl;
     string _standaloneJouleUrl;
-    TaskCompletionSource<bool> _aquireJouleBootstrapInfoTcs = new TaskCompletionSource<bool>();
+    TaskCompletionSource<bool> _acquireJouleBootstrapInfoTcs = new TaskCompletionSource<bool>();
     /// <summary>
     /// Constructor of the JouleBridge class
     /// </summary>
@@ -83,7 +83,7 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
       // completed, so AwaitIsJouleBootstrapInfoAvailable answers false.
       if (_adminUrlRejected)
       {
-        _aquireJouleBootstrapInfoTcs.TrySetResult(true);
+        _acquireJouleBootstrapInfoTcs.TrySetResult(true);
         return;
       }
 
@@ -114,7 +114,7 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
         _standaloneJouleUrl = $"{parsedUrl.Scheme}://{parsedUrl.Authority}/joule/{_jouleBotName}";
       }
       // The guard allows repeated calls; SetResult would throw on a second completion.
-      if (!_aquireJouleBootstrapInfoTcs.Task.IsCompleted) _aquireJouleBootstrapInfoTcs.SetResult(true); 
+      if (!_acquireJouleBootstrapInfoTcs.Task.IsCompleted) _acquireJouleBootstrapInfoTcs.SetResult(true); 
     }
 
     /// <summary>
@@ -127,7 +127,7 @@ namespace com.sap.nw.nwbc.fioriruntime.joule
       // When Joule is disabled, this returns false at once and does not wait for the page.
       if (NwbcConfiguration.Instance.GetSinglePropertyValue<bool>(CfgEnums.RTP_JOULE_ENABLED))
       {
-        await _aquireJouleBootstrapInfoTcs.Task;
+        await _acquireJouleBootstrapInfoTcs.Task;
         return IsJouleBootstrapInfoAvailable;
       } else
       {

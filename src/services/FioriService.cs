@@ -129,18 +129,18 @@ namespace com.sap.nw.nwbc.fioriruntime.services
           return "window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString(intent) + ");";
         }
 
-        var indexSemObjActionSeperator = intent.IndexOf("-", StringComparison.InvariantCulture);
+        var indexSemObjActionSeparator = intent.IndexOf("-", StringComparison.InvariantCulture);
         // Starts at index 1 to skip the leading '#'. For example, "#Sales-display?x=1" gives
         // "Sales" and then the action "display".
-        var sembObj = intent.Substring(1, indexSemObjActionSeperator - 1);
-        var indexActionIntentParamSeperator = enrichedIntent.IndexOf("?", StringComparison.InvariantCulture);
+        var semanticObject = intent.Substring(1, indexSemObjActionSeparator - 1);
+        var indexActionIntentParamSeparator = enrichedIntent.IndexOf("?", StringComparison.InvariantCulture);
         // The action ends at '?' in the enriched intent; the indexes from intent still apply
         // because enriching only appends text.
-        var action = indexActionIntentParamSeperator >= 0 ? enrichedIntent.Substring(indexSemObjActionSeperator + 1,
-          enrichedIntent.IndexOf("?", StringComparison.InvariantCulture) - indexSemObjActionSeperator - 1)
-          : intent.Substring(indexSemObjActionSeperator + 1);
+        var action = indexActionIntentParamSeparator >= 0 ? enrichedIntent.Substring(indexSemObjActionSeparator + 1,
+          enrichedIntent.IndexOf("?", StringComparison.InvariantCulture) - indexSemObjActionSeparator - 1)
+          : intent.Substring(indexSemObjActionSeparator + 1);
 
-        if (indexActionIntentParamSeperator >= 0)
+        if (indexActionIntentParamSeparator >= 0)
         {
           var intentParameterString = enrichedIntent.Substring(enrichedIntent.IndexOf("?", StringComparison.InvariantCulture) + 1);
           var intentParameters = intentParameterString.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries);
@@ -187,33 +187,33 @@ namespace com.sap.nw.nwbc.fioriruntime.services
           script = "sap.ui.require([\"sap/ushell/api/SAPBusinessClient\"],async (SAPBusinessClient) => {" +
             "try { const resolvedTarget = await SAPBusinessClient.resolveNavigationTarget({" +
             "\"target\": {" +
-              "\"semanticObject\": " + ToJsString(sembObj) + "," +
+              "\"semanticObject\": " + ToJsString(semanticObject) + "," +
               "\"action\": " + ToJsString(action) + "}" +
               intentParameter +		  
               "});" +
               "window.external.getPrivateEpcm().doNavigate(resolvedTarget.url+" + ToJsString(ConvertUtils.UrlEncode(intent) + "#sapNwbcCallingSession" + id) + "," + (int) mode + "," + 
               "null,null,null,resolvedTarget.text," + paramScript + ");}" +
-            " catch (e) {window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString("#" + sembObj + "-" + action) + ");}" +
+            " catch (e) {window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString("#" + semanticObject + "-" + action) + ");}" +
             "})";
         }
         else
         {
           script = "sap.ushell.Container.getService(\"NavTargetResolution\").resolveTarget( {" +
             "\"target\": {" + 
-              "\"semanticObject\": " + ToJsString(sembObj) + "," +
+              "\"semanticObject\": " + ToJsString(semanticObject) + "," +
               "\"action\": " + ToJsString(action) + "}" + 
               intentParameter +		  
               "}).done(function (oResult){"+
               "window.external.getPrivateEpcm().doNavigate(oResult.url+" + ToJsString(ConvertUtils.UrlEncode(intent) + "#sapNwbcCallingSession" + id) + "," + (int)  mode + 
               ",null,null,null,oResult.text);}).fail(function(){"+
-              "window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString("#" + sembObj + "-" + action) + ");})";
+              "window.external.getPrivateEpcm().CannotResolveIbn(" + ToJsString("#" + semanticObject + "-" + action) + ");})";
         }
       }
 
       // Focus then blur is run after the navigation script is started.
       script += ";window.focus();window.blur();";
      
-      return WrappWithTryCatch(script);
+      return WrapWithTryCatch(script);
     }
 
     private string EnrichIntent(EpcmNavMode mode, string intent)
@@ -233,7 +233,7 @@ namespace com.sap.nw.nwbc.fioriruntime.services
       return enrichedIntent;
     }
     
-    private string WrappWithTryCatch(string script)
+    private string WrapWithTryCatch(string script)
     {
      // Any error the script throws is reported to the host through LogError, not left in the page.
      return "try{" + script + "}catch(e){window.external.getPrivateEpcm().LogError(`${e.name}: ${e.message}`);}";

@@ -233,27 +233,27 @@ window.external.getPrivateEpcm().doSetTestPageResult(language);";
                         {
                             // This looks up the same property that is being enumerated. With
                             // duplicate JSON keys it returns the first value each time.
-                            if(tms.TryGetProperty(tm.Name, out var fiori_tm))
+                            if(tms.TryGetProperty(tm.Name, out var mappingConfig))
                             {
-                                Dictionary<string,string> fiori_ibn = new();
+                                Dictionary<string,string> mappingParams = new();
                                 
                                 // Unlike the application parser, value kinds are not checked here;
                                 // a non-string value makes GetString throw, which abandons every
                                 // remaining mapping.
-                                if(fiori_tm.TryGetProperty("semanticObject", out var so))
-                                    fiori_ibn.Add("semanticObject", so.GetString());
-                                if(fiori_tm.TryGetProperty("semanticAction", out var sa))
-                                    fiori_ibn.Add("action", sa.GetString());
-                                if(fiori_tm.TryGetProperty("applicationType", out var at))
-                                    fiori_ibn.Add("appType", at.GetString());
-                                if(fiori_tm.TryGetProperty("text", out var t))
-                                    fiori_ibn.Add("title", t.GetString());
-                                if(fiori_tm.TryGetProperty("systemAlias", out var sys))
-                                    fiori_ibn.Add("destination", sys.GetString());
+                                if(mappingConfig.TryGetProperty("semanticObject", out var so))
+                                    mappingParams.Add("semanticObject", so.GetString());
+                                if(mappingConfig.TryGetProperty("semanticAction", out var sa))
+                                    mappingParams.Add("action", sa.GetString());
+                                if(mappingConfig.TryGetProperty("applicationType", out var at))
+                                    mappingParams.Add("appType", at.GetString());
+                                if(mappingConfig.TryGetProperty("text", out var t))
+                                    mappingParams.Add("title", t.GetString());
+                                if(mappingConfig.TryGetProperty("systemAlias", out var sys))
+                                    mappingParams.Add("destination", sys.GetString());
 
                                 // Add throws on a repeated mapping name, which ends parsing at
                                 // that point.
-                                result.Add(tm.Name, fiori_ibn);
+                                result.Add(tm.Name, mappingParams);
                             }
 
                         }

@@ -26,7 +26,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
   [ClassInterface(ClassInterfaceType.AutoDual)]
   public class FioriEpcmApi : MainEpcmApi
   {
-    private ScriptExecutor _flpScriptExecuter;
+    private ScriptExecutor _flpScriptExecutor;
     private string _tabId;
     private int _flpSessionTimeoutMinutes = 5;
     private bool _isFlpSessionTimeoutSet = false;
@@ -40,13 +40,13 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
     public static bool IsWorkZone { get; internal set; } = false;
 
-    private object __flpInterface;
+    private object _flpInterface;
     public void NotifyUserActive()
     {
       using (new Footprint())
       {
-        if (_flpScriptExecuter != null)
-          _flpScriptExecuter.Invoke(__flpInterface, "notifyUserActivity", null);
+        if (_flpScriptExecutor != null)
+          _flpScriptExecutor.Invoke(_flpInterface, "notifyUserActivity", null);
       }
     }
 
@@ -54,13 +54,13 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     {
       using (new Footprint())
       {
-        if (_flpScriptExecuter != null)
+        if (_flpScriptExecutor != null)
         {
           try
           {
             // The executor result is awaited as Task<object>; a different return type throws and
             // is logged, giving false.
-            object returnValue = await (Task<object>)_flpScriptExecuter.Invoke(__flpInterface, "isAnyAppKeptAlive", null);
+            object returnValue = await (Task<object>)_flpScriptExecutor.Invoke(_flpInterface, "isAnyAppKeptAlive", null);
             if (returnValue == null)
               return false;
 
@@ -98,9 +98,9 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
       // The FLP value is fetched only until one conversion succeeds; after that the cached minutes
       // are returned. Before the interface arrives through doEventFlpReady2, the default of 5 is
       // returned.
-      if (_flpScriptExecuter != null && __flpInterface != null && _isFlpSessionTimeoutSet == false)
+      if (_flpScriptExecutor != null && _flpInterface != null && _isFlpSessionTimeoutSet == false)
       {
-        object returnValue = await (Task<object>)_flpScriptExecuter.Invoke(__flpInterface, "getSessionTimeoutMinutes", null);
+        object returnValue = await (Task<object>)_flpScriptExecutor.Invoke(_flpInterface, "getSessionTimeoutMinutes", null);
         if (returnValue == null) return _flpSessionTimeoutMinutes;
 
         // A successful IJavascriptResponse carries the value in Result; any other return value is
@@ -137,7 +137,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     public FioriEpcmApi(LShapeApi helper, EpcmApi.Features features, ScriptExecutor scriptExecutor)
         : base(helper, features, scriptExecutor)
     {
-      _flpScriptExecuter = scriptExecutor;
+      _flpScriptExecutor = scriptExecutor;
       _dispatcher = Dispatcher.CurrentDispatcher;
     }
 
@@ -315,7 +315,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     {
       // Stored outside the lock; later script calls such as notifyUserActivity and
       // getSessionTimeoutMinutes use this interface object.
-      __flpInterface = pInterface;
+      _flpInterface = pInterface;
       lock (_flpReadyEventLockObj)
       {
         // Unlike doEventFlpReady this path has no already-ready check, so every call notifies the
@@ -568,14 +568,14 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         string currIntent = null;
         System.Uri connectionUri = NwbcRuntimeUtil.GetHostByUrl(conn, ref currIntent);
 
-        string absolutTargetUrl = GetAbsoluteTargetUrl(currIntent, target);
+        string absoluteTargetUrl = GetAbsoluteTargetUrl(currIntent, target);
         string flpUrl = "";
         bool blockPersonalization = (bool)NwbcConfiguration.Instance.GetSinglePropertyValue(CfgEnums.BLOCK_PERSONALIZATION, false);
         // With personalization blocked, any target carrying sap-personas-flavor is refused.
         if(blockPersonalization)
         {
-            string SAP_PERSONAS_FLAVOR =  BaseUrlUtil.GetUrlParameterValue(absolutTargetUrl, "sap-personas-flavor");
-            if(SAP_PERSONAS_FLAVOR.IsSet())
+            string sapPersonasFlavor =  BaseUrlUtil.GetUrlParameterValue(absoluteTargetUrl, "sap-personas-flavor");
+            if(sapPersonasFlavor.IsSet())
             {
                 return false;
             }
@@ -638,14 +638,14 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         // From here on target is the absolute URL built before the session and intent were
         // stripped, so those later edits only affect the intent and session id values, not the URL
         // used for navigation.
-        target = absolutTargetUrl;
+        target = absoluteTargetUrl;
 
         SapguiUrl sapguiUrl = new SapguiUrl(target);
         
-        string SAP_USER = BaseUrlUtil.GetUrlParameterValue(target, "sap-user");
+        string sapUser = BaseUrlUtil.GetUrlParameterValue(target, "sap-user");
         // Only removes sap-user when its value is longer than 12 characters; shorter values stay
         // in the URL.
-        if (SAP_USER.IsSet() && SAP_USER.Length > 12)
+        if (sapUser.IsSet() && sapUser.Length > 12)
           UrlTools.RemoveURLParamater(ref target, "sap-user");
 
         // check whether there is any chance that target is reachable (NiPing before passing it to FLP)
@@ -675,11 +675,11 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           // The lambda captures target, intent, sessionId, flpUrl and resolvedXAppState by
           // reference; they must not be reassigned after BeginInvoke or the queued work sees the
           // new values.
-          Postbody postBody = await JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, false, _flpScriptExecuter);
+          Postbody postBody = await JsHelper.GetJsPostBodyForDoNavigate(postBodyObj, false, _flpScriptExecutor);
           if (!postBody.IsEmpty && postBody.AsStringQuery.StartsWith("sap-flp-params="))
           {
             Log.Verbose(@"fioriEpcm.doNavigate: postbody is not empty and contains sap-flp-params");
-            String parseUrl = absolutTargetUrl;
+            String parseUrl = absoluteTargetUrl;
             BaseUrlUtil.AddUrlParameter(ref parseUrl, postBody.AsStringQuery);
             String flpParamsValue = BaseUrlUtil.GetUrlParameterValue(parseUrl, "sap-flp-params");
             flpParamsValue = System.Uri.UnescapeDataString(flpParamsValue);
@@ -739,14 +739,14 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           // so it must be done here in the runtime which has access to the FLP script executor.
           // Sets autoOpenJoule flag to pre-position the Joule avatar for the new navigation target.
           bool jouleWebclientOpen = false;
-          if (epcmNavMode == EpcmNavMode.inPlace && _flpScriptExecuter != null)
+          if (epcmNavMode == EpcmNavMode.inPlace && _flpScriptExecutor != null)
           {
             try
             {
               string jouleCheckScript = "typeof window.sap !== 'undefined' && typeof window.sap.das !== 'undefined' && typeof window.sap.das.webclient !== 'undefined' && window.sap.das.webclient.isOpen()";
               // Evaluated in the FLP page; the check short-circuits on missing sap.das objects so
               // an absent Joule client yields false instead of a script error.
-              object returnValue = await (Task<object>)_flpScriptExecuter.Invoke(null, "eval", new object[] { jouleCheckScript });
+              object returnValue = await (Task<object>)_flpScriptExecutor.Invoke(null, "eval", new object[] { jouleCheckScript });
               if (returnValue is IJavascriptResponse jsResponse && jsResponse.Success)
                 jouleWebclientOpen = Convert.ToBoolean(jsResponse.Result);
               else if (returnValue != null && !(returnValue is IJavascriptResponse))
@@ -824,7 +824,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
     }
 
     /// <summary>
-    /// This method constructs the absolutTargetUrl creating it from host URL and target.
+    /// This method constructs the absoluteTargetUrl creating it from host URL and target.
     /// If target is relative URL it is added prefix from current host.
     /// </summary>
     private static String GetAbsoluteTargetUrl(string host, String target)
