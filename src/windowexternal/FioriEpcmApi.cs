@@ -15,11 +15,10 @@ using com.sap.nw.nwbc.util.trace;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text.Json;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Threading;
-using JsonDoc = System.Text.Json.JsonDocument;
-using JsonElement = System.Text.Json.JsonElement;
 namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 {
   [ComVisible(true)]
@@ -613,7 +612,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
           }
 
           // Check if XappState already sourced from resolved data outside UI
-          JsonDoc resolveData;
+          JsonDocument resolveData;
           // Only a string context that parses as JSON is read; when "sap-xapp-state-data" is
           // absent the default JsonElement is used for ToString, which yields an empty string, so
           // resolvedXAppState stays unset.
@@ -844,11 +843,11 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
       return target;
     }
 
-    private JsonDoc IsValidJson(string jsonString)
+    private JsonDocument IsValidJson(string jsonString)
     {
       try
       {
-        return JsonDoc.Parse(jsonString);
+        return JsonDocument.Parse(jsonString);
       }
       catch (Exception)
       {
