@@ -63,9 +63,8 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
             if (returnValue == null)
               return false;
 
-            if (returnValue is IJavascriptResponse && (returnValue as IJavascriptResponse).Success)
+            if (returnValue is IJavascriptResponse response && response.Success)
             {
-              IJavascriptResponse response = (IJavascriptResponse)returnValue;
               try
               {
                 return Convert.ToBoolean(response.Result);
@@ -104,9 +103,8 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
 
         // A successful IJavascriptResponse carries the value in Result; any other return value is
         // converted directly.
-        if (returnValue is IJavascriptResponse && (returnValue as IJavascriptResponse).Success)
+        if (returnValue is IJavascriptResponse response && response.Success)
         {
-          IJavascriptResponse response = (IJavascriptResponse)returnValue;
           try
           {
             _flpSessionTimeoutMinutes = Convert.ToInt32(response.Result);
@@ -283,12 +281,12 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         {
           _flpReady = true;
           var conn = WindowExternal.Session.Connection;
-          if (conn is FioriConnection)
+          if (conn is FioriConnection fioriConnection)
           {
             using (new Footprint())
             {
               RuntimeServices.UiCallbacks.NotifyFlpReady(TabId);
-              ((FioriConnection)conn).FlpReadyToUse = true;
+              fioriConnection.FlpReadyToUse = true;
               // A startup intent is either discarded with URLs reset when
               // FLP_STARTUP_FORCE_NAVIGATE is set, or navigated once and then cleared.
               if (CommandLineOptions.SapNwbcUrl?.Intent?.IsSet() == true)
@@ -296,7 +294,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
                 if (CfgSingleProperty.Get<bool>(CfgEnums.FLP_STARTUP_FORCE_NAVIGATE))
                 {
                   CommandLineOptions.SapNwbcUrl.Intent = "";
-                  ((FioriConnection)conn).ResetURLs();
+                  fioriConnection.ResetURLs();
                 }
                 else
                 {
@@ -321,18 +319,18 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         // UI and handles the startup intent again.
         _flpReady2 = true;
         var conn = this.WindowExternal?.Session?.Connection;
-        if (conn is FioriConnection)
+        if (conn is FioriConnection fioriConnection)
         {
           using (new Footprint())
           {
             RuntimeServices.UiCallbacks.NotifyFlpReady(TabId);
-            ((FioriConnection)conn).FlpReadyToUse = true;
+            fioriConnection.FlpReadyToUse = true;
             if (CommandLineOptions.SapNwbcUrl?.Intent?.IsSet() == true)
             {
               if (CfgSingleProperty.Get<bool>(CfgEnums.FLP_STARTUP_FORCE_NAVIGATE))
               {
                 CommandLineOptions.SapNwbcUrl.Intent = "";
-                ((FioriConnection)conn).ResetURLs();
+                fioriConnection.ResetURLs();
               }
               else
               {
@@ -353,7 +351,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
         _flpReady2 = true;
 
         var conn = this.WindowExternal?.Session?.Connection;
-        if (conn is FioriConnection)
+        if (conn is FioriConnection fioriConnection)
         {
           using (new Footprint())
           {
@@ -363,7 +361,7 @@ namespace com.sap.nw.nwbc.fioriruntime.windowexternal
               if (NwbcConfiguration.Instance.GetSinglePropertyValue<bool>(CfgEnums.FLP_STARTUP_FORCE_NAVIGATE))
               {
                 CommandLineOptions.SapNwbcUrl.Intent = "";
-                ((FioriConnection)conn).ResetURLs();
+                fioriConnection.ResetURLs();
               }
               else
               {
